@@ -80,21 +80,15 @@ namespace WCF_NamedPipeEnhLib
         {
             get
             {
-                uint oldMs, newMs;
-
-                oldMs = m_ReadTimeoutMs;
-                // 0xffffffff and uint.MaxValue are the same value, so the stored count is returned
-                // unchanged; the cast to int then turns the "infinite" marker back into -1.
-                newMs = (oldMs == 0xffffffff) ? uint.MaxValue : oldMs;
-
-                return (int)newMs;
+                // The cast to int turns the "infinite" marker back into -1.
+                return (int)m_ReadTimeoutMs;
             }
             set
             {
-                // Any negative value, not only -1, is stored as the all-ones "infinite" marker, so
+                // Any negative value, not only -1, is stored as the "infinite" marker, so
                 // reading the property back after setting -5 gives -1.
                 if (value < 0)
-                    m_ReadTimeoutMs = 0xffffffff;
+                    m_ReadTimeoutMs = NativeMethods.INFINITE;
                 else
                     m_ReadTimeoutMs = (uint)value;
             }
@@ -104,21 +98,16 @@ namespace WCF_NamedPipeEnhLib
         {
             get
             {
-                uint oldMs, newMs;
-
-                oldMs = m_WriteTimeoutMs;
-                // Same mapping as ReadTimeout: the all-ones marker comes back as -1 after the int
+                // Same mapping as ReadTimeout: the "infinite" marker comes back as -1 after the int
                 // cast, and any other stored count is returned as is.
-                newMs = (oldMs == 0xffffffff) ? uint.MaxValue : oldMs;
-
-                return (int)newMs;
+                return (int)m_WriteTimeoutMs;
             }
             set
             {
                 // Negative input becomes the "infinite" marker; zero is kept as zero, which is a
                 // separate value from "infinite".
                 if (value < 0)
-                    m_WriteTimeoutMs = 0xffffffff;
+                    m_WriteTimeoutMs = NativeMethods.INFINITE;
                 else
                     m_WriteTimeoutMs = (uint)value;
             }
@@ -134,10 +123,10 @@ namespace WCF_NamedPipeEnhLib
                 // for exactly this value, so every path that closes the handle must put it back to
                 // -1.
                 m_hPipe = (void*)-1;
-                // Both timeouts start as the all-ones marker, so the getters report -1 until a
+                // Both timeouts start as the "infinite" marker, so the getters report -1 until a
                 // caller sets a value.
-                m_ReadTimeoutMs = uint.MaxValue;
-                m_WriteTimeoutMs = uint.MaxValue;
+                m_ReadTimeoutMs = NativeMethods.INFINITE;
+                m_WriteTimeoutMs = NativeMethods.INFINITE;
                 bSuccess = true;
             }
             finally
@@ -151,12 +140,11 @@ namespace WCF_NamedPipeEnhLib
 
         unsafe void CloseHandleIfOpen()
         {
-            void* h;
+            void* h = m_hPipe;
 
-            h = h = m_hPipe;
             // -1 is the "not open" marker, so a handle that was never opened or was already closed
             // is not passed to CloseHandle.
-            if ((IntPtr)h != (IntPtr)(new IntPtr((1) * (-1))))
+            if ((IntPtr)h != new IntPtr(-1))
             {
                 NativeMethods.CloseHandle(h);
                 // Resetting to -1 makes a second call a no-op and makes later members throw
@@ -190,7 +178,7 @@ namespace WCF_NamedPipeEnhLib
         {
             // A null security object is passed, so this path opens the pipe without a
             // caller-supplied access descriptor.
-            InternalOpen(bServer, pipeName, bMessageMode, inBufSize, outBufSize, (NativeObjectSecurity)null);
+            InternalOpen(bServer, pipeName, bMessageMode, inBufSize, outBufSize, null);
         }
 
         protected void InternalOpen([MarshalAs(UnmanagedType.U1)] bool bServer, string pipeName, [MarshalAs(UnmanagedType.U1)] bool bMessageMode)
@@ -207,7 +195,7 @@ namespace WCF_NamedPipeEnhLib
 
         protected unsafe void ThrowIfNotOpen()
         {
-            if ((IntPtr)m_hPipe == (IntPtr)(new IntPtr((1) * (-1))))
+            if ((IntPtr)m_hPipe == new IntPtr(-1))
             {
                 throw new ObjectDisposedException("PipeStreamEnh");
             }
