@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Threading;
 
@@ -8,7 +7,7 @@ namespace WCF_NamedPipeEnhLib
 {
     public partial class PipeStreamEnh
     {
-        protected unsafe void InternalOpen([MarshalAs(UnmanagedType.U1)] bool bServer, string pipeName, [MarshalAs(UnmanagedType.U1)] bool bMessageMode, int inBufSize, int outBufSize, NativeObjectSecurity security)
+        protected unsafe void InternalOpen(bool bServer, string pipeName, bool bMessageMode, int inBufSize, int outBufSize, NativeObjectSecurity security)
         {
             string name = @"\\.\pipe\" + pipeName;
             byte[] descriptor = security?.GetSecurityDescriptorBinaryForm();

@@ -1,15 +1,9 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Security.AccessControl;
 using System.Runtime.ConstrainedExecution;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
-using System.Security;
-using System.Security.Principal;
-using System.Runtime.Serialization;
-using Microsoft.Win32.SafeHandles;
 using System.Runtime.CompilerServices;
 
 namespace WCF_NamedPipeEnhLib
@@ -22,7 +16,6 @@ namespace WCF_NamedPipeEnhLib
 
         public override bool CanRead
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return true;
@@ -31,7 +24,6 @@ namespace WCF_NamedPipeEnhLib
 
         public override bool CanSeek
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return false;
@@ -40,7 +32,6 @@ namespace WCF_NamedPipeEnhLib
 
         public override bool CanTimeout
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return false;
@@ -49,7 +40,6 @@ namespace WCF_NamedPipeEnhLib
 
         public override bool CanWrite
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return true;
@@ -174,20 +164,20 @@ namespace WCF_NamedPipeEnhLib
             throw new NotSupportedException();
         }
 
-        protected void InternalOpen([MarshalAs(UnmanagedType.U1)] bool bServer, string pipeName, [MarshalAs(UnmanagedType.U1)] bool bMessageMode, int inBufSize, int outBufSize)
+        protected void InternalOpen(bool bServer, string pipeName, bool bMessageMode, int inBufSize, int outBufSize)
         {
             // A null security object is passed, so this path opens the pipe without a
             // caller-supplied access descriptor.
             InternalOpen(bServer, pipeName, bMessageMode, inBufSize, outBufSize, null);
         }
 
-        protected void InternalOpen([MarshalAs(UnmanagedType.U1)] bool bServer, string pipeName, [MarshalAs(UnmanagedType.U1)] bool bMessageMode)
+        protected void InternalOpen(bool bServer, string pipeName, bool bMessageMode)
         {
             // Defaults are 8192 bytes for the input buffer and 8192 for the output buffer.
             InternalOpen(bServer, pipeName, bMessageMode, 8192, 8192);
         }
 
-        protected void InternalOpen([MarshalAs(UnmanagedType.U1)] bool bServer, string pipeName)
+        protected void InternalOpen(bool bServer, string pipeName)
         {
             // Defaults to byte mode, not message mode.
             InternalOpen(bServer, pipeName, false);
@@ -202,7 +192,7 @@ namespace WCF_NamedPipeEnhLib
         }
 
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
             // The handle is closed only on an explicit Dispose; the finalizer path (disposing
             // false) leaves the handle alone.
@@ -227,7 +217,7 @@ namespace WCF_NamedPipeEnhLib
     }
     public class NamedPipeClientStreamEnh : PipeStreamEnh
     {
-        public NamedPipeClientStreamEnh(string pipeName, [MarshalAs(UnmanagedType.U1)] bool bMessageMode, int inBufSize, int outBufSize, NativeObjectSecurity security)
+        public NamedPipeClientStreamEnh(string pipeName, bool bMessageMode, int inBufSize, int outBufSize, NativeObjectSecurity security)
         {
             bool bSuccess = false;
 
@@ -247,7 +237,7 @@ namespace WCF_NamedPipeEnhLib
             }
         }
 
-        public NamedPipeClientStreamEnh(string pipeName, [MarshalAs(UnmanagedType.U1)] bool bMessageMode, int inBufSize, int outBufSize)
+        public NamedPipeClientStreamEnh(string pipeName, bool bMessageMode, int inBufSize, int outBufSize)
         {
             bool bSuccess = false;
 
@@ -263,7 +253,7 @@ namespace WCF_NamedPipeEnhLib
             }
         }
 
-        public NamedPipeClientStreamEnh(string pipeName, [MarshalAs(UnmanagedType.U1)] bool bMessageMode)
+        public NamedPipeClientStreamEnh(string pipeName, bool bMessageMode)
         {
             bool bSuccess = false;
 
@@ -304,7 +294,6 @@ namespace WCF_NamedPipeEnhLib
         /// </summary>
         public unsafe bool ImpersonateClient
         {
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                 ThrowIfNotOpen();
@@ -324,7 +313,7 @@ namespace WCF_NamedPipeEnhLib
             }
         }
 
-        public NamedPipeServerStreamEnh(string pipeName, [MarshalAs(UnmanagedType.U1)] bool bMessageMode, int inBufSize, int outBufSize, NativeObjectSecurity security)
+        public NamedPipeServerStreamEnh(string pipeName, bool bMessageMode, int inBufSize, int outBufSize, NativeObjectSecurity security)
         {
             bool bSuccess = false;
 
@@ -341,7 +330,7 @@ namespace WCF_NamedPipeEnhLib
             }
         }
 
-        public NamedPipeServerStreamEnh(string pipeName, [MarshalAs(UnmanagedType.U1)] bool bMessageMode, int inBufSize, int outBufSize)
+        public NamedPipeServerStreamEnh(string pipeName, bool bMessageMode, int inBufSize, int outBufSize)
         {
             bool bSuccess = false;
 
@@ -357,7 +346,7 @@ namespace WCF_NamedPipeEnhLib
             }
         }
 
-        public NamedPipeServerStreamEnh(string pipeName, [MarshalAs(UnmanagedType.U1)] bool bMessageMode)
+        public NamedPipeServerStreamEnh(string pipeName, bool bMessageMode)
         {
             bool bSuccess = false;
 
