@@ -438,11 +438,11 @@ namespace ShutdownHooks
         [System.Security.SecuritySafeCritical]
         private ModuleUninitializer()
         {
-            EventHandler sei = new EventHandler(SingletonDomainUnload);
+            EventHandler unloadHandler = new EventHandler(SingletonDomainUnload);
             // Subscribes to both events, so SingletonDomainUnload can run for DomainUnload and
             // then again for ProcessExit.
-            AppDomain.CurrentDomain.DomainUnload += sei;
-            AppDomain.CurrentDomain.ProcessExit += sei;
+            AppDomain.CurrentDomain.DomainUnload += unloadHandler;
+            AppDomain.CurrentDomain.ProcessExit += unloadHandler;
         }
 
         [System.Security.SecurityCritical]
